@@ -1,4 +1,4 @@
 namespace EvleRio.Core;
 
 /// <summary>Which modifier push-to-talk "hold" mode listens to.</summary>
-public enum HoldKey { RightAlt, RightCtrl }
+public enum HoldKey { RightAlt, RightControl }

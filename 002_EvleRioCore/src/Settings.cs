@@ -27,7 +27,7 @@ public sealed record Settings
     public bool HidePillWhenIdle { get; init; } = true;
 
     /// <summary>The hold key to register, given what the keyboard layout outputs when these keys are held.</summary>
-    public HoldKey KeyFor(bool layoutHasAltGr) => HoldKey ?? (layoutHasAltGr ? Core.HoldKey.RightCtrl : Core.HoldKey.RightAlt);
+    public HoldKey KeyFor(bool layoutHasAltGr) => HoldKey ?? (layoutHasAltGr ? Core.HoldKey.RightControl : Core.HoldKey.RightAlt);
 
     /// <summary>How these settings show up in the pipeline — one place, so every call site does it the same way.</summary>
     public PipelineOptions Pipeline() => new()

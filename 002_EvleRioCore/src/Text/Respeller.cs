@@ -146,17 +146,18 @@ public static class Respeller
     }
 
     /// <summary>Respell to the user's chosen spelling. Words with no known counterpart
-    /// stay as dictated.</summary>
-    public static string Respell(string text, Spelling s)
+    /// stay as dictated. No spelling chosen leaves the text alone.</summary>
+    public static string Respell(string text, Spelling? s)
     {
+        if (s is not { } spelling) return text;
         // wordRe takes backtick spans whole, and words of two or more letters with apostrophes,
         // "_", "." and "/" kept inside. So "file.txt" reaches SpellWord as one token, and single
         // letters never match.
-        return wordRe.Replace(text, m => SpellWord(m.Value, s));
+        return wordRe.Replace(text, m => SpellWord(m.Value, spelling));
     }
 
     /// <summary>Short display name for the spelling choice.</summary>
-    public static string Label(this Spelling s) => s == Spelling.US ? "American" : "Australian / British";
+    public static string Label(this Spelling s) => s == Spelling.American ? "American" : "Australian / British";
 
     private static string SpellWord(string w, Spelling s)
     {
@@ -171,12 +172,12 @@ public static class Respeller
         // The tables hold bare words, so a token with an apostrophe, such as "color's", stays as
         // dictated.
         var lo = w.ToLowerInvariant();
-        var target = s == Spelling.UK
+        var target = s == Spelling.AustralianBritish
             ? ukWords.GetValueOrDefault(lo)
             : usWords.GetValueOrDefault(lo);
 
         // Words outside the table: -ize/-yze families to -ise/-yse for UK.
-        if (target is null && s == Spelling.UK)
+        if (target is null && s == Spelling.AustralianBritish)
             target = UkIze(lo);
 
         // If the counterpart equals the lowercased word, the original is returned so its casing is

@@ -1,4 +1,4 @@
 namespace EvleRio.Core.Text;
 
-/// <summary>US or UK spelling. British is the default.</summary>
-public enum Spelling { British, American }
+/// <summary>Australian / British or American spelling. Australian / British is the default.</summary>
+public enum Spelling { AustralianBritish, American }

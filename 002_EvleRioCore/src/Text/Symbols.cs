@@ -169,7 +169,7 @@ public static class Symbols
                           @"\bforward slash\b", "slash");
         // Matches are handled last to first, so rebuilding s never moves the index of an earlier
         // match. "slash command" and "slash commands" stay as words.
-        foreach (var m in Regex.Matches(s, @"\bslash\b(?!\s+commands?\b)", Util.I).Cast<Match>().Reverse().ToList())
+        foreach (var m in Regex.Matches(s, @"\bslash\b(?!\s+commands?\b)", Util.IC).Cast<Match>().Reverse().ToList())
         {
             var before = s[..m.Index];
             var after = s[(m.Index + m.Length)..];

@@ -8,11 +8,11 @@ internal static class Util
     /// <summary>
     /// CultureInvariant keeps case-insensitive matching the same whatever the current culture is.
     /// </summary>
-    public const RegexOptions I = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
+    public const RegexOptions IC = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
     public const RegexOptions None = RegexOptions.CultureInvariant;
 
     /// <summary>Regex replace, case-insensitive unless told otherwise.</summary>
-    public static string Swap(string s, string pattern, string template, RegexOptions options = I)
+    public static string Swap(string s, string pattern, string template, RegexOptions options = IC)
         => Regex.Replace(s, pattern, template, options);
 
     /// <summary>Escape a symbol for use as a replacement template.</summary>
