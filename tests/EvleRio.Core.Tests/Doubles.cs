@@ -1,6 +1,9 @@
 using System.Net;
 using EvleRio.Core;
 
+// Some tests point EVLERIO_SERVER at a local server, and the process has one environment.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvleRio.Core.Tests;
 
 /// <summary>Answers HTTP requests in-process, keeping each request and its body.</summary>

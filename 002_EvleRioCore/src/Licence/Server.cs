@@ -18,4 +18,5 @@ public static class Server
     public static Uri LicenceEndpoint => new(Site, "api/license");
     public static Uri CleanEndpoint => new(Site, "api/clean");
     public static Uri FeedbackEndpoint => new(Site, "api/feedback");
+    public static Uri ModelEndpoint => new(Site, "models/parakeet-tdt-0.6b-v3-int8/");
 }
