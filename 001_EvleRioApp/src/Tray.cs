@@ -55,9 +55,9 @@ public sealed class Tray : IDisposable
     /// <summary>Shows the current state in the tooltip.</summary>
     public void Status( string text )
     {
-        // The "EvleRio: " prefix is 8 characters, so the text is cut to 55. For example, a
+        // The "EvleRio: " prefix is 9 characters, so the text is cut to 54. For example, a
         // 70-character status becomes 63 characters in all.
-        this.icon.Text = ( "EvleRio: " + text ).Substring( 0, Math.Min( 63, 8 + text.Length ) ); // tooltips cap at 64
+        this.icon.Text = ( "EvleRio: " + text ).Substring( 0, Math.Min( 63, 9 + text.Length ) ); // tooltips cap at 64
     }
 
     /// <summary>A message that shows on its own.</summary>
