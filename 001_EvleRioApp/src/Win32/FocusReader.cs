@@ -25,8 +25,7 @@ public sealed class FocusReader : IFocusReader
         {
             AutomationElement root = AutomationElement.FromHandle(window);
             string title = root.Current.Name ?? "";
-            string url = Rules.Browsers.Contains(process) ? Address(root) : "";
-            List<string> names = Walk(root);
+            List<string> names = Walk(root, Rules.Browsers.Contains(process), out string url);
             string chat = names.Select(Rules.ConversationName).FirstOrDefault(n => n is not null) ?? "";
             List<string> words = names.SelectMany(Names.NameWords).Distinct().ToList();
             return new Focus(process, title, url, chat, words);
@@ -34,26 +33,24 @@ public sealed class FocusReader : IFocusReader
         catch (Exception) { return new Focus(process); }
     }
 
-    /// <summary>The browser's address bar: the first edit box whose value is an address.</summary>
-    private static string Address(AutomationElement root)
-    {
-        Condition edits = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit);
-        foreach (AutomationElement edit in root.FindAll(TreeScope.Descendants, edits))
-            if (edit.TryGetCurrentPattern(ValuePattern.Pattern, out object pattern)
-                && ((ValuePattern)pattern).Current.Value is { Length: > 0 } value && value.Contains('.') && !value.Contains(' '))
-                return value;
-        return "";
-    }
-
-    private static List<string> Walk(AutomationElement root)
+    /// <summary>
+    /// The element names, and for a browser its address bar: the first edit box whose value looks
+    /// like an address. The browser's own bar comes before the page in the tree.
+    /// </summary>
+    private static List<string> Walk(AutomationElement root, bool browser, out string url)
     {
         List<string> names = [];
+        url = "";
         TreeWalker walker = TreeWalker.ControlViewWalker;
         Stack<AutomationElement> todo = new([root]);
         for (int seen = 0; todo.Count > 0 && seen < MaxElements; seen++)
         {
             AutomationElement e = todo.Pop();
             if (e.Current.Name is { Length: > 0 } name) names.Add(name);
+            if (browser && url.Length == 0 && e.Current.ControlType == ControlType.Edit
+                && e.TryGetCurrentPattern(ValuePattern.Pattern, out object pattern)
+                && ((ValuePattern)pattern).Current.Value is { Length: > 0 } value && value.Contains('.') && !value.Contains(' '))
+                url = value;
             for (AutomationElement? child = walker.GetLastChild(e); child is not null; child = walker.GetPreviousSibling(child))
                 todo.Push(child);
         }
