@@ -29,15 +29,12 @@ public struct OfflineRecognizerConfig
 
 public sealed class OfflineRecognizer : IDisposable
 {
-    readonly string[] tokens;
-
     public OfflineRecognizer(OfflineRecognizerConfig config)
     {
         var model = config.ModelConfig;
         foreach (var file in new[] { model.Transducer.Encoder, model.Transducer.Decoder, model.Transducer.Joiner, model.Tokens })
             if (!File.Exists(file)) throw new FileNotFoundException($"model file not found: {file}", file);
-        tokens = File.ReadAllLines(model.Tokens);
-        if (tokens.Length == 0) throw new InvalidDataException($"no tokens in {model.Tokens}");
+        if (File.ReadAllLines(model.Tokens).Length == 0) throw new InvalidDataException($"no tokens in {model.Tokens}");
     }
 
     public OfflineStream CreateStream() => new();
