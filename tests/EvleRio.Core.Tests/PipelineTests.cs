@@ -36,6 +36,19 @@ public class PipelineTests : IDisposable
     }
 
     [Fact]
+    public async Task Local_fixes_leave_compounds_whole()
+    {
+        var cases = new (string Heard, string Typed)[]
+        {
+            ("We are downsizing.", "We are downsizing."),
+            ("It works semi colon then we go.", "It works; then we go."),
+            ("Three hundred plus people came.", "Three hundred plus people came."),
+        };
+        foreach (var (heard, typed) in cases)
+            Assert.Equal(typed, (await Pipeline.FinishAsync(heard, rules, null!, Mail, new Settings().Pipeline())).Text);
+    }
+
+    [Fact]
     public async Task The_cleaners_reply_is_kept_and_respelled()
     {
         var cleaner = Replies("The favorite part of EvleRio is the part where we meet on the fifth floor.");
@@ -95,5 +108,11 @@ public class PipelineTests : IDisposable
         Assert.Equal("sure see you at the theater", result.Text);
         Assert.Equal("Sam Jones (Personal)", result.Person);
         Assert.Equal("messaging", result.Rule);
+
+        // A contact's name that holds an apostrophe keeps its capital.
+        var dee = new Person("Dee D'arcy", "Personal");
+        var named = await Pipeline.FinishAsync("D'arcy says hi.", rules, null!,
+            new Focus("whatsapp.exe", "Dee D'arcy - WhatsApp"), new PipelineOptions { Contacts = [dee], MatchPerson = _ => dee, Coin = () => true });
+        Assert.Equal("D'arcy says hi", named.Text);
     }
 }

@@ -26,9 +26,12 @@ public sealed class NameBook
 
     public bool IsName(string core)
     {
-        var t = core.Split('\'')[0].ToLowerInvariant();
+        // The part before an apostrophe covers "I'm" and "Sam's"; the whole word covers a name
+        // that holds one, such as "D'arcy".
+        var w = core.ToLowerInvariant();
+        var t = w.Split('\'')[0];
         return t == "i" || Words.ProperNouns.Value.Contains(t) || terms.Contains(t) ||
-               contactWords.Contains(t);
+               contactWords.Contains(t) || terms.Contains(w) || contactWords.Contains(w);
     }
 
     public static readonly NameBook Empty = new([], []);

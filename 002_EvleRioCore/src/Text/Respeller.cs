@@ -132,9 +132,9 @@ public static class Respeller
                 m[iz + suf] = zeFam + suf;
         }
 
-        // -yse/-ysed/-ysing/-yses -> -yze
+        // -yse/-ysed/-ysing -> -yze. "analyses" is also the plural of "analysis", so it stays.
         m["analyse"] = "analyze"; m["analysed"] = "analyzed";
-        m["analyses"] = "analyzes"; m["analysing"] = "analyzing";
+        m["analysing"] = "analyzing";
         m["paralyse"] = "paralyze"; m["paralysed"] = "paralyzed";
 
         // "emphasis" is a noun in both spellings; only the verb changes.
@@ -210,8 +210,8 @@ public static class Respeller
         if (!mIz.Success) return null;
         var root = w[..mIz.Index];
         // A root under three letters is left alone: "prize" has root "pr". Any word containing
-        // "size" is left, e.g. "downsize". Otherwise "realization" -> "realisation".
-        if (root.Length < 3 || w.Contains("size") || new[] { "seize", "capsize", "baize", "maize" }
+        // "siz" is left, e.g. "downsize" and "downsizing". Otherwise "realization" -> "realisation".
+        if (root.Length < 3 || w.Contains("siz") || new[] { "seize", "capsize", "baize", "maize" }
             .Any(x => w.StartsWith(x))) return null;
         return root + "is" + mIz.Value[2..];
     }

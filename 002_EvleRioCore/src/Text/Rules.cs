@@ -122,12 +122,16 @@ public sealed class Rules
 
     public static bool IsChatURL(string url)
     {
-        var u = url.ToLowerInvariant();
+        var u = Page(url);
         return new[] { "web.whatsapp.com", "messenger.com", "facebook.com/messages", "instagram.com/direct",
                        "linkedin.com/messaging", "chat.google.com", "mail.google.com/chat", "skool.com/chat",
-                       "x.com/messages", "x.com/i/chat", "twitter.com/messages" }.Any(u.Contains)
-            || (u.Contains("app.manychat.com") && u.Contains("/chat"));
+                       "x.com/messages", "x.com/i/chat", "twitter.com/messages" }.Any(p => u.StartsWith(p + "/"))
+            || (u.StartsWith("app.manychat.com/") && u.Contains("/chat"));
     }
+
+    /// Host and path, without the scheme and "www.", ending in "/": the query string is anyone's
+    /// to send, and "notmessenger.com/" doesn't start with "messenger.com/".
+    static string Page(string url) => Regex.Replace(url.ToLowerInvariant(), @"^(?:[a-z]+://)?(?:www\.)?|[?#].*", "") + "/";
 
     /// Hostname rather than substring: the query string is anyone's to send.
     public static bool IsSocialHost(string url)
@@ -151,7 +155,7 @@ public sealed class Rules
     public static bool IsChatApp(string process, string url) =>
         new[] { "slack.exe", "discord.exe", "telegram.exe", "signal.exe", "ms-teams.exe" }.Contains(process.ToLowerInvariant())
         || new[] { "app.slack.com", "discord.com", "web.telegram.org", "teams.microsoft.com",
-                   "upwork.com/ab/messages", "upwork.com/nx/messages", "fiverr.com/inbox" }.Any(url.ToLowerInvariant().Contains);
+                   "upwork.com/ab/messages", "upwork.com/nx/messages", "fiverr.com/inbox" }.Any(p => Page(url).StartsWith(p + "/"));
 
     /// Static replacements first, then snippets.
     public (string Text, Dictionary<string, string> ProtectedTerms) Prepare(string text, IEnumerable<string>? onScreen = null)

@@ -38,7 +38,7 @@ public static class Symbols
         ("open square bracket",         "[",  Fit.Next),
         ("open curly (?:bracket|brace)","{",  Fit.Next),
         ("open (?:quote|quotes)",       "\"", Fit.Next),
-        ("(?<!the )(?<!a )(?<!my )(?<!your )colon", ":",  Fit.Previous),
+        ("(?<!the )(?<!a )(?<!my )(?<!your )(?<!semi )colon", ":",  Fit.Previous),
         ("semi ?colon",                 ";",  Fit.Previous),
         ("question mark",               "?",  Fit.Previous),
         ("exclamation (?:mark|point)",  "!",  Fit.Previous),
@@ -70,9 +70,12 @@ public static class Symbols
     // "five plus tax", "two plus two".
     private const string notAFloor = @"gst|tax|taxes|vat|shipping|postage|delivery|bonus|bonuses|fee|fees|expenses|super|commission|my|your|his|her|their|our|the|this|that|these|those|\d+|one|two|three|four|five|six|seven|eight|nine|ten";
 
+    // A number word before one of numberWords makes a compound, which Floors leaves as spoken.
+    private const string spelled = @"one|two|three|four|five|six|seven|eight|nine|ten|eleven|twelve|\w+teen|twenty|thirty|forty|fifty|sixty|seventy|eighty|ninety|hundred";
+
     /// <summary>
     /// Only these words become digits in Floors. "twenty plus" is handled, but a word like "eleven"
-    /// before "plus" stays as spoken.
+    /// before "plus" stays as spoken, and so does a compound: "three hundred plus".
     /// </summary>
     private static readonly System.Collections.Generic.Dictionary<string, string> numberWords = new()
     {
@@ -224,7 +227,7 @@ public static class Symbols
         // sentence ending in "ten plus" stays unchanged.
         foreach (var (word, digit) in numberWords)
             s = Util.Swap(s,
-                $@"\b{word}\s+plus\b"
+                $@"(?<!\b(?:{spelled})[ -])\b{word}\s+plus\b"
                 + $@"(?!\s+(?:{notAFloor})\b)"
                 + @"(?=\s+\w)",
                 digit + "+");
