@@ -155,7 +155,7 @@ public sealed class Rules
     public static bool IsChatApp(string process, string url) =>
         new[] { "slack.exe", "discord.exe", "telegram.exe", "signal.exe", "ms-teams.exe" }.Contains(process.ToLowerInvariant())
         || new[] { "app.slack.com", "discord.com", "web.telegram.org", "teams.microsoft.com",
-                   "upwork.com/ab/messages", "upwork.com/nx/messages", "fiverr.com/inbox" }.Any(p => Page(url).StartsWith(p + "/"));
+                   "upwork.com/ab/messages", "upwork.com/nx/messages", "fiverr.com/inbox" }.Select(p => p + "/").Any(Page(url).StartsWith);
 
     /// Static replacements first, then snippets.
     public (string Text, Dictionary<string, string> ProtectedTerms) Prepare(string text, IEnumerable<string>? onScreen = null)
