@@ -122,8 +122,8 @@ public static class Pipeline
             text = Cleanup.NoSlang(text);
         // The held keys are swapped back only after the rewrite and slang pass, so neither sees
         // the full forms. Where a key appears in both maps, expand wins.
-        foreach (var (firstName, name) in expand.Concat(heldNumbers.Where(h => !expand.ContainsKey(h.Key))))
-            text = text.Replace(firstName, name);
+        foreach (var (key, full) in expand.Concat(heldNumbers.Where(h => !expand.ContainsKey(h.Key))))
+            text = text.Replace(key, full);
         // Respelling comes after every rewrite, so the cleaner can't undo it.
         text = Respeller.Respell(Cleanup.NoDashes(text), o.Spelling).Trim();
         // Chat styling runs last, so it works on the final spelling.

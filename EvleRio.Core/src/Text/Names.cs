@@ -12,7 +12,7 @@ public static class Names
     {
         var w = word.ToLowerInvariant();
         var plain = Words.Plain.Value;
-        if (plain.Contains(w) || Cleanup.SpokenForms.Any(f => f.Item1 == w)) return true;
+        if (plain.Contains(w) || Cleanup.SpokenForms.Any(f => f.Spoken == w)) return true;
         // A suffix is accepted only if a stem of at least 3 letters, or that stem plus "e" or
         // "ize", is plain: "named" reaches "name".
         foreach (var suf in new[]
@@ -200,7 +200,7 @@ public static class Names
         return [.. all.Where(k => k.Flat.Length >= 4 && seen.Add(k.Flat))];
     }
 
-    public static (string Text, Dictionary<string, string> SpoltBack, List<string> Fixes) NamePass(
+    public static (string Text, Dictionary<string, string> ProtectedTerms, List<string> Fixes) NamePass(
         string raw, Rules rules, IReadOnlyList<string> screen, IEnumerable<string>? contactNames = null)
     {
         // The screen-only pass runs on the raw text, before Prepare and before self-corrections
@@ -304,19 +304,19 @@ public static class Names
                 continue;
             }
             var pluralised = false;
-            var heardAs = char.IsUpper(name[0]);
-            var c = Closest(key, known, heardAs);
+            var heardAsName = char.IsUpper(name[0]);
+            var c = Closest(key, known, heardAsName);
             // The stem is retried only when it is not itself a known word; a match then gets its
             // "s" back.
             if (c == null && key.EndsWith('s') && !map.ContainsKey(key[..^1]))
             {
-                c = Closest(key[..^1], known, heardAs);
+                c = Closest(key[..^1], known, heardAsName);
                 pluralised = c != null;
             }
             // Here the whole token, apostrophe included, is replaced by the plural name.
             if (c == null && screenFirst)
             {
-                var plural = Closest(key + "s", known, heardAs);
+                var plural = Closest(key + "s", known, heardAsName);
                 if (plural != null)
                 {
                     edits.Add((loc, len, plural.Text));
@@ -423,8 +423,8 @@ public static class Names
                 candidates.Add((k, dist));
         }
         // A distinctive name beats a plain word whenever both qualify.
-        var plain = candidates.Where(n => !IsPlain(n.N.Text)).ToList();
-        if (plain.Count > 0) candidates = plain;
+        var distinctive = candidates.Where(n => !IsPlain(n.N.Text)).ToList();
+        if (distinctive.Count > 0) candidates = distinctive;
         if (candidates.Count == 0) return null;
         var least = candidates.Min(n => n.Dist);
         // several names at the same distance is a tie, except one the screen confirms

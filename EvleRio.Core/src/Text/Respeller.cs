@@ -38,7 +38,7 @@ public static class Respeller
         }
 
         {
-            var kw = new Dictionary<string, string>
+            var erToRe = new Dictionary<string, string>
             {
                 ["center"] = "centre", ["theater"] = "theatre", ["liter"] = "litre",
                 ["fiber"] = "fibre", ["caliber"] = "calibre", ["somber"] = "sombre",
@@ -46,11 +46,11 @@ public static class Respeller
                 ["millimeter"] = "millimetre", ["luster"] = "lustre", ["saber"] = "sabre",
                 ["specter"] = "spectre",
             };
-            foreach (var (us0, uk0) in kw)
+            foreach (var (us, uk) in erToRe)
             {
-                m[us0] = uk0;
+                m[us] = uk;
                 // Each plural is added beside its singular: "centers" -> "centres".
-                m[us0 + "s"] = uk0 + "s";
+                m[us + "s"] = uk + "s";
             }
 
             // The loop above adds only "s". The UK forms of these also drop the "e".
@@ -66,7 +66,7 @@ public static class Respeller
             // gets only -ed and -ing.
             foreach (var s in ll)
                 foreach (var suf in new[] { "ed", "ing", "er", "ers" })
-                    if (s is not ("total") || !suf.StartsWith("er"))
+                    if (s != "total" || !suf.StartsWith("er"))
                         m[s + suf] = s + "l" + suf;
 
             m["marvelous"] = "marvellous";
@@ -96,8 +96,8 @@ public static class Respeller
                 ["installment"] = "instalment", ["installments"] = "instalments",
                 ["analog"] = "analogue",
             };
-            foreach (var (us1, uk1) in singles)
-                m[us1] = uk1;
+            foreach (var (us, uk) in singles)
+                m[us] = uk;
         }
 
         return m;

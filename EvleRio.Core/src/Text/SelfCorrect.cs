@@ -197,8 +197,8 @@ public static class SelfCorrect
             // The subjects differ, so the comparison starts at the word after each subject.
             if (!Enumerable.Range(1, n - 1).All(k => Bare(w[i + k]) == Bare(w[again + k]))) continue;
             // A following "too" or "and" adds to the first round rather than recasting it.
-            var crew = Bare(w[again + n]);
-            if (crew is "too" or "also" or "as" or "and" or "or" or "but") continue;
+            var next = Bare(w[again + n]);
+            if (next is "too" or "also" or "as" or "and" or "or" or "but") continue;
             return again;
         }
         return null;

@@ -181,25 +181,25 @@ public static class Symbols
             var prev = before.Split((char[])null!, System.StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.ToLowerInvariant() ?? "";
             var next = after.Split((char[])null!, System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.ToLowerInvariant() ?? "";
 
-            var before_word = Util.TrimPunct(prev);
-            var read = Util.TrimPunct(next);
+            var prevWord = Util.TrimPunct(prev);
+            var nextWord = Util.TrimPunct(next);
             // closed is true at the start of the text or after a word ending in ".", "!", "?" or
             // ":". It tests the word before its punctuation is trimmed.
             var closed = prev.Length == 0 || ".!?:".Contains(prev[^1]);
 
-            if (verb.Contains(before_word)) continue;
+            if (verb.Contains(prevWord)) continue;
 
             // The slash joins only when a space follows, the next word starts with a letter or
             // digit, and that word is not a stop word: "input slash output" -> "input/output".
             var joins = after.StartsWith(' ')
-                        && read.Length > 0 && char.IsLetterOrDigit(read[0])
-                        && !stop.Contains(read);
+                        && nextWord.Length > 0 && char.IsLetterOrDigit(nextWord[0])
+                        && !stop.Contains(nextWord);
             var trimmedBefore = Util.Swap(before, @"[,\s]+$", "");
             var trimmedAfter = Util.Swap(after, @"^,?\s+", "");
 
             // In command position the space before is kept: "run slash help" -> "run /help".
             // Without a join both spaces stay: "this slash or that" -> "this / or that".
-            if (closed || lead.Contains(before_word))
+            if (closed || lead.Contains(prevWord))
                 s = before + "/" + (joins ? trimmedAfter : after);
             else if (joins)
                 s = trimmedBefore + "/" + trimmedAfter;

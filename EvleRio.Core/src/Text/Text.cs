@@ -52,19 +52,19 @@ public static class Numbers
     static Run DigitRun(List<string> w, int i)
     {
         var digits = new StringBuilder();
-        var i2 = i;
+        var end = i;
         var spokenOnly = true;         // nothing but spoken digit words
         var repeated = false;
-        while (i2 < w.Count)
+        while (end < w.Count)
         {
-            var low = w[i2].ToLowerInvariant().Trim(edge);
+            var low = w[end].ToLowerInvariant().Trim(edge);
             if (digitWords.TryGetValue(low, out var d)) digits.Append(d);
-            else if ((low == "double" || low == "triple") && i2 + 1 < w.Count
-                && digitWords.TryGetValue(w[i2 + 1].ToLowerInvariant().Trim(edge), out var d2))
+            else if ((low == "double" || low == "triple") && end + 1 < w.Count
+                && digitWords.TryGetValue(w[end + 1].ToLowerInvariant().Trim(edge), out var d2))
             {
                 digits.Append(new string(d2[0], low == "double" ? 2 : 3));
                 repeated = true;
-                i2 += 1;
+                end += 1;
             }
             else if (low.Length > 0 && low.All(c => char.IsDigit(c) || c == '-')
                      && char.IsDigit(low[0]))
@@ -73,12 +73,12 @@ public static class Numbers
                 spokenOnly = false;
             }
             else break;
-            i2++;
+            end++;
             // A word ending in . ? ! ; or : ends the run, so digits don't carry into the next
             // sentence; a comma doesn't end it.
-            if (".?!;:".Contains(Util.Last(w[i2 - 1])) && w[i2 - 1].Length > 0) break;
+            if (".?!;:".Contains(Util.Last(w[end - 1])) && w[end - 1].Length > 0) break;
         }
-        return i2 > i ? new Run(digits.ToString(), i2, spokenOnly, repeated) : null;
+        return end > i ? new Run(digits.ToString(), end, spokenOnly, repeated) : null;
     }
 
     /// <summary>Replaces each spoken run with a [[N1]] placeholder holding its digit string.</summary>
@@ -344,9 +344,9 @@ public static class Numbers
         }
         // Keeps the first word's leading and the last word's trailing punctuation, so "twenty
         // first," gives "21st,".
-        var waist = Lead(w[i]) + v + OrdinalSuffix(v) + Tail(w[end - 1]);
+        var ordinal = Lead(w[i]) + v + OrdinalSuffix(v) + Tail(w[end - 1]);
         w.RemoveRange(i, end - i);
-        w.Insert(i, waist);
+        w.Insert(i, ordinal);
         return i + 1;
     }
 
@@ -397,19 +397,18 @@ public static class Numbers
             // earlier number, then a minute word with no punctuation between. For example, "at
             // seven forty five" gives "at 7:45".
             if (!joined && joinedAfter && v <= 12 && end == i + 1 && timeCues.Contains(before)
-                && minuteWords.TryGetValue(after, out var raw))
+                && minuteWords.TryGetValue(after, out var minutes))
             {
-                var minutes = raw;
                 var j = end + 1;
-                if (raw >= 20 && Joined(w[end]) && j < w.Count
+                if (minutes >= 20 && Joined(w[end]) && j < w.Count
                     && Get(unitWords, Core(w[j])) is { } tail)
                 {
                     minutes += tail;
                     j += 1;
                 }
-                var waist = Lead(w[i]) + $"{v}:{minutes:00}" + Tail(w[j - 1]);
+                var clock = Lead(w[i]) + $"{v}:{minutes:00}" + Tail(w[j - 1]);
                 w.RemoveRange(i, j - i);
-                w.Insert(i, waist);
+                w.Insert(i, clock);
                 i++;
                 continue;
             }
