@@ -73,7 +73,7 @@ public partial class App : Application
         sounds = new Sounds { On = !Settings.SoundsOff };
 
         // The pill and tray come before the licence check, so status text has somewhere to show.
-        pill     = new EvleRio.App.Views.Pill();
+        pill     = new Pill();
         tray     = new Tray( this );
         tray.Status( "starting" );
 
@@ -100,7 +100,7 @@ public partial class App : Application
         // There is at most one licence window, and asking again brings it forward.
         if( licenceWindow is not null ) { licenceWindow.Activate(); return; }
         tray?.Status( "needs a licence key" );
-        licenceWindow = new LicenceWindow( client, licence, device, s => EvleRio.Core.Licence.LicenceStore.Save( s, LicencePath ) );
+        licenceWindow = new LicenceWindow( client, licence, device, s => LicenceStore.Save( s, LicencePath ) );
         licenceWindow.LicenceActivated += () => { Log.Write( "licence: activated" ); GetModelThenStart(); };
         licenceWindow.Closed += ( _, _ ) =>
         {
@@ -120,7 +120,7 @@ public partial class App : Application
         if( ModelDownload.IsComplete( ModelDir, null ) ) { StartDictation(); return; }
         if( modelWindow is not null ) { modelWindow.Activate(); return; }
         tray?.Status( "getting the speech model" );
-        modelWindow = new EvleRio.App.Views.ModelWindow( ModelDir );
+        modelWindow = new ModelWindow( ModelDir );
         modelWindow.Ready  += StartDictation;
         modelWindow.Closed += ( _, _ ) =>
         {
@@ -142,8 +142,8 @@ public partial class App : Application
             await speech.LoadAsync();
             Log.Write( $"speech: model loaded and warmed in {watch.ElapsedMilliseconds} ms" );
 
-            mic = new EvleRio.App.Win32.WasapiMicrophone( Settings.MicId );
-            var args = System.Environment.GetCommandLineArgs();
+            mic = new WasapiMicrophone( Settings.MicId );
+            var args = Environment.GetCommandLineArgs();
             int i    = Array.IndexOf( args, "--test-clip" );
             if( i >= 0 && i + 1 < args.Length ) { mic.TestClip = args[ i + 1 ]; Log.Write( "test: mic replaced by a clip" ); }
             mic.Level += level => pill?.Level( level );
@@ -152,7 +152,7 @@ public partial class App : Application
             // Injected key presses are accepted only in clip test mode.
             hotkey = new HoldKeyHook( Dispatcher, HoldKey ) { AcceptInjected = mic.TestClip is not null };
             // The token is read through a delegate, so each use sees the licence's current token.
-            var cleaner = new Core.ServerCleaner( new HttpClient(), () => licence.Token );
+            var cleaner = new ServerCleaner( new HttpClient(), () => licence.Token );
             // Rules, settings and licence state are passed as delegates, so Dictation gets current
             // values each time it calls them, not values fixed at start.
             dictation = new Dictation( hotkey, mic, speech, new FocusReader(), new GuardedInserter( new ClipboardInserter()), () => Rules.Load( RulesDir ), () => cleaner, () => Settings.Pipeline(), () => licence.CanDictate(DateTimeOffset.Now));
@@ -213,7 +213,7 @@ public partial class App : Application
         Directory.CreateDirectory( RulesDir );
         var files = new Dictionary<string, string>
         {
-            ["apps.tsv"]        = string.Join( "\n", Rules.StarterApps.Select( a => a.Item1 + "\t" + a.Item2 ) ),
+            ["apps.tsv"]        = string.Join( "\n", Rules.StarterApps.Select( a => a.Process + "\t" + a.Rule ) ),
             ["dictionary.txt"]  = "EvleRio",
             ["corrections.tsv"] = "",
             ["snippets.tsv"]    = "",

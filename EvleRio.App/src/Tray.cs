@@ -100,15 +100,15 @@ public sealed class Tray : IDisposable
         // The tick follows the effective key, not Settings.HoldKey, so it matches what the hook
         // listens for.
         HoldKey current = this.app.HoldKey;
-        keys.DropDownItems.Add( Item( "Right Alt",  current == EvleRio.Core.HoldKey.RightAlt,     () => this.app.Change( s with { HoldKey = EvleRio.Core.HoldKey.RightAlt } ) ) );
-        keys.DropDownItems.Add( Item( "Right Ctrl", current == EvleRio.Core.HoldKey.RightControl, () => this.app.Change( s with { HoldKey = EvleRio.Core.HoldKey.RightControl } ) ) );
+        keys.DropDownItems.Add( Item( "Right Alt",  current == HoldKey.RightAlt,     () => this.app.Change( s with { HoldKey = HoldKey.RightAlt } ) ) );
+        keys.DropDownItems.Add( Item( "Right Ctrl", current == HoldKey.RightControl, () => this.app.Change( s with { HoldKey = HoldKey.RightControl } ) ) );
         if( this.app.LayoutHasAltGr )
             keys.DropDownItems.Add( new ToolStripMenuItem( "Your keyboard uses Right Alt for @ and €" ) { Enabled = false } );
         menu.Items.Add( keys );
 
         var spell = new ToolStripMenuItem( "Spelling" );
-        spell.DropDownItems.Add( Item( "Australian and British", s.Spelling == EvleRio.Core.Text.Spelling.AustralianBritish, () => this.app.Change( s with { Spelling = EvleRio.Core.Text.Spelling.AustralianBritish } ) ) );
-        spell.DropDownItems.Add( Item( "American",               s.Spelling == EvleRio.Core.Text.Spelling.American,          () => this.app.Change( s with { Spelling = EvleRio.Core.Text.Spelling.American } ) ) );
+        spell.DropDownItems.Add( Item( "Australian and British", s.Spelling == Spelling.AustralianBritish, () => this.app.Change( s with { Spelling = Spelling.AustralianBritish } ) ) );
+        spell.DropDownItems.Add( Item( "American",               s.Spelling == Spelling.American,          () => this.app.Change( s with { Spelling = Spelling.American } ) ) );
         menu.Items.Add( spell );
 
         menu.Items.Add( Item( "AI cleanup",          s.AiCleanup,        () => this.app.Change( s with { AiCleanup = !s.AiCleanup } ) ) );

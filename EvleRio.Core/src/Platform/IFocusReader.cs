@@ -1,5 +1,3 @@
-using EvleRio.Core.Platform;
-
 namespace EvleRio.Core.Platform;
 
 /// <summary>What is under the cursor right now.</summary>

@@ -1,5 +1,3 @@
-using EvleRio.Core;
-
 namespace EvleRio.Core.Platform;
 
 /// <summary>Global push-to-talk trigger.</summary>

@@ -147,7 +147,7 @@ public sealed class Rules
     public static string? ConversationName(string s)
     {
         // The lazy group with a trailing \s* leaves trailing spaces out of the name.
-        var m = Regex.Match(s, @"^(?:Messages in conversation with|Conversation with|Chat with|Messages with|Messaging with|Open the full conversation with)\s+(.+?)\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        var m = Regex.Match(s, @"^(?:Messages in conversation with|Conversation with|Chat with|Messages with|Messaging with|Open the full conversation with)\s+(.+?)\s*$", Util.IC);
         return m.Success ? m.Groups[1].Value : null;
     }
 
@@ -167,7 +167,7 @@ public sealed class Rules
         // Corrections run in list order, and each one sees the output of those before it.
         foreach (var (wrong, right) in corrections)
             if (!seen.Contains(wrong.ToLowerInvariant()) || seen.Contains(right.ToLowerInvariant()))
-                s = Util.Swap(s, @"\b" + Regex.Escape(wrong) + @"\b", Util.Literal(right), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                s = Util.Swap(s, @"\b" + Regex.Escape(wrong) + @"\b", Util.Literal(right), Util.IC);
         // Snippet triggers are matched against text that has already lost its fillers.
         s = Cleanup.StripFillers(s);
         var keep = new Dictionary<string, string>();
@@ -181,7 +181,7 @@ public sealed class Rules
             // text get an entry in keep.
             var placeholder = $"[[S{i + 1}]]";
             var before = s;
-            s = Util.Swap(s, pattern, placeholder, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            s = Util.Swap(s, pattern, placeholder, Util.IC);
             if (s != before) keep[placeholder] = replacement;
         }
         // Emoji numbering is started past the last snippet number.

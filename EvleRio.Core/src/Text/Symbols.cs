@@ -77,7 +77,7 @@ public static class Symbols
     /// Only these words become digits in Floors. "twenty plus" is handled, but a word like "eleven"
     /// before "plus" stays as spoken, and so does a compound: "three hundred plus".
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, string> numberWords = new()
+    private static readonly Dictionary<string, string> numberWords = new()
     {
         ["one"] = "1", ["two"] = "2", ["three"] = "3", ["four"] = "4", ["five"] = "5",
         ["six"] = "6", ["seven"] = "7", ["eight"] = "8", ["nine"] = "9", ["ten"] = "10",
@@ -178,8 +178,8 @@ public static class Symbols
             var after = s[(m.Index + m.Length)..];
             // A null separator array splits on whitespace. When there is no word before or after,
             // the result is "".
-            var prev = before.Split((char[])null!, System.StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.ToLowerInvariant() ?? "";
-            var next = after.Split((char[])null!, System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.ToLowerInvariant() ?? "";
+            var prev = before.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.ToLowerInvariant() ?? "";
+            var next = after.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.ToLowerInvariant() ?? "";
 
             var prevWord = Util.TrimPunct(prev);
             var nextWord = Util.TrimPunct(next);

@@ -137,7 +137,7 @@ public static class Numbers
         // becomes "A$5k".
         return rules.Aggregate(text,
             (t, r) => Util.Swap(t, @"(?<![A-Z$\d.,])" + r.Item1, r.Item2,
-                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant));
+                Util.IC));
     }
 
     /// <summary>
@@ -146,12 +146,12 @@ public static class Numbers
     /// </summary>
     static string Times(string text) =>
         Util.Swap(Util.Swap(text, @"\b(\d{1,2})\.(\d{2}) ?(am|pm|a\.m\.|p\.m\.)", "$1:$2 $3",
-                  RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
+                  Util.IC),
             @"\b(1[0-2]|0?[1-9]) ([0-5]\d) ?(am|pm|a\.m\.|p\.m\.)", "$1:$2 $3",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            Util.IC);
 
     static readonly Regex ratioWord = new(@"\b(?:ratios?|aspect)\b",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        Util.IC);
     static readonly Regex ratioPair = new(
         @"(?<![\d.:])(\d+(?:\.\d+)?) to (\d+(?:\.\d+)?)(?![\d.]\d|:)", RegexOptions.CultureInvariant);
     /// <summary>
