@@ -80,7 +80,7 @@ public sealed class Dictation
     {
         var clock = Stopwatch.StartNew();
         // Samples are taken as 16 kHz audio, so 32,000 samples log as 2.0 s.
-        var heard = samples.Length / 16_000.0;
+        var heard = samples.Length / (double)Audio.Rate;
         try
         {
             // At 16 kHz, 4,000 samples is a quarter second. Anything shorter is a tap, not speech,
